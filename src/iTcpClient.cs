@@ -1,0 +1,322 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+using SelreFen.Comm.Core;
+
+namespace SelreFen.Comm
+{
+    /// <summary>
+    /// <para>簡單的 Socket 功能類別</para>
+    /// <para>實作 IComm 通訊統一介面</para>
+    /// <para>依賴元件 :</para>
+    /// <para>SelreFen.Comm.Core.iTcpClientAsync</para>
+    /// </summary>
+    public class iTcpClient : IComm
+    {
+        #region 欄位
+        /// <summary>
+        /// IPEndPoint
+        /// </summary>
+        private IPEndPoint _IPEndPoint;
+        /// <summary>
+        /// 數據接收線程
+        /// </summary>
+        private Thread _DataReceivedThread;
+        /// <summary>
+        /// 數據接收回調函數
+        /// </summary>
+        private DataReceivedEventHandler _dataReceivedEventHandler;
+        #endregion
+
+        #region 屬性
+        /// <summary>
+        /// 綁定 Lock Object
+        /// </summary>
+        public object Locker
+        {
+            get
+            {
+                return _Locker;
+            }
+        }
+        /// <summary>
+        /// 目的端 IPEndPoint 資訊
+        /// </summary>
+        public IPEndPoint IPEndPoint
+        {
+            get { return _IPEndPoint; }
+            set { _IPEndPoint = value; }
+        }
+        /// <summary>
+        /// 連線時效
+        /// </summary>
+        public int ConnectTimeout
+        {
+            get { return _ConnectTimeout; }
+            set { _ConnectTimeout = value; }
+        }
+        /// <summary>
+        /// 內部綁定的連線物件 Socket
+        /// </summary>
+        public Socket Client
+        {
+            get
+            {
+                // Created on first use as an IPv4 TCP socket, double-checked under _Locker so
+                // concurrent callers get one instance.
+                if (_Client == null)
+                {
+                    lock (_Locker)
+                    {
+                        if (_Client == null)
+                        {
+                            _Client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        }
+
+                    }
+                }
+                return _Client;
+            }
+        }
+        /// <summary>
+        /// Lock
+        /// </summary>
+        private object _Locker = new object();
+        /// <summary>
+        /// 連線時效
+        /// </summary>
+        private int _ConnectTimeout = Timeout.Infinite;
+        /// <summary>
+        /// 內部連線 Socket
+        /// </summary>
+        private Socket _Client = null;
+        #endregion
+        #region 建構式
+
+        public iTcpClient() { }
+        /// <summary>
+        /// 建構式
+        /// </summary>
+        /// <param name="remoteIpAddress">目的端 IPAddress</param>
+        /// <param name="port">目的端 Port 號碼</param>
+        public iTcpClient(IPAddress remoteIpAddress, int port)
+            : this(new IPEndPoint(remoteIpAddress, port), Timeout.Infinite)
+        { }
+        /// <summary>
+        /// 建構式
+        /// </summary>
+        /// <param name="remoteIpEndPoint">目的端 IPEndPoint</param>
+        public iTcpClient(IPEndPoint remoteIpEndPoint)
+            : this(remoteIpEndPoint, Timeout.Infinite)
+        { }
+        /// <summary>
+        /// 建構式
+        /// </summary>
+        /// <param name="remoteIpAddress">目的端 IPAddress</param>
+        /// <param name="port">目的端 Port 號碼</param>
+        /// <param name="connectTimeout">連線時效設定</param>
+        public iTcpClient(IPAddress remoteIpAddress, int port, int connectTimeout)
+            : this(new IPEndPoint(remoteIpAddress, port), connectTimeout)
+        { }
+        /// <summary>
+        /// 建構式
+        /// </summary>
+        /// <param name="remoteIpEndPoint">目的端 IPEndPoint</param>
+        /// <param name="connectTimeout">連線時效設定</param>
+        public iTcpClient(IPEndPoint remoteIpEndPoint, int connectTimeout)
+        {
+            _IPEndPoint = remoteIpEndPoint;
+            _ConnectTimeout = connectTimeout;
+        }
+        #endregion
+        #region IComm 成員
+        /// <summary>
+        /// 是否已連線
+        /// </summary>
+        public bool IsOpen
+        {
+            // Socket.Connected reports the state as of the last send, receive or connect. It does
+            // not probe whether the peer is still there.
+            get { return Client.Connected; }
+        }
+        /// <summary>
+        /// Read Buffer 內可用的資訊
+        /// </summary>
+        public int Available
+        {
+            get { return Client.Available; }
+        }
+        /// <summary>
+        /// 開始連線
+        /// </summary>
+        /// <returns>連線是否成功</returns>
+        public bool Connect()
+        {
+            try
+            {
+                // Only a positive timeout takes the asynchronous path. 0 and Timeout.Infinite (-1)
+                // use a blocking Connect with no limit.
+                if (ConnectTimeout > 0)
+                {
+                    iTcpClientAsync.Connect(Client, IPEndPoint, ConnectTimeout);
+                }
+                else
+                {
+                    Client.Connect(IPEndPoint);
+                }
+                // Any exception turns into false: a timeout, a refused connection, or a null
+                // IPEndPoint left by the parameterless constructor.
+                return true;
+            }
+            catch { return false; }
+        }
+        /// <summary>
+        /// 離線
+        /// </summary>
+        public void Close()
+        {
+            Client.Close();
+        }
+        /// <summary>
+        /// 清除 Read Buffer
+        /// </summary>
+        public void DiscardInputBuffer()
+        {
+            // Drains only what has already arrived; bytes arriving later stay queued. Available is
+            // read a second time to size the buffer, so a full Receive does not wait.
+            if (Available > 0)
+            {
+                byte[] buffer = new byte[Available];
+                Read(buffer);
+            }
+        }
+        /// <summary>
+        /// 清除 Write Buffer
+        /// </summary>
+        public void DiscardOutputBuffer()
+        {
+        }
+        /// <summary>
+        /// 讀回應第一個值
+        /// </summary>
+        /// <returns>回應的值</returns>
+        public byte ReadByte()
+        {
+            byte[] receiveBytes = new byte[1];
+            // Blocks until at least one byte arrives. If the peer closes, Receive returns 0 and
+            // the untouched element 0 is returned.
+            Client.Receive(receiveBytes);
+            return receiveBytes[0];
+        }
+        /// <summary>
+        /// 讀資料（依據 buffer length
+        /// </summary>
+        /// <param name="buffer">read buffer</param>
+        public int Read(byte[] buffer)
+        {
+            // May return fewer bytes than buffer.Length. A return of 0 means the peer closed the
+            // connection.
+            return Client.Receive(buffer);
+        }
+        /// <summary>
+        /// 讀資料
+        /// </summary>
+        /// <param name="buffer">read buffer</param>
+        /// <param name="size">要讀幾byte</param>
+        public int Read(byte[] buffer, int size)
+        {
+            return Client.Receive(buffer, size, SocketFlags.None);
+        }
+        /// <summary>
+        /// 讀資料
+        /// </summary>
+        /// <param name="buffer">read buffer</param>
+        /// <param name="offset">read start position</param>
+        /// <param name="size">要讀幾byte</param>
+        public int Read(byte[] buffer, int offset, int size)
+        {
+            return Client.Receive(buffer, offset, size, SocketFlags.None);
+        }
+        /// <summary>
+        /// 寫資料
+        /// </summary>
+        /// <param name="buffer">write buffer</param>
+        public void Write(byte[] buffer)
+        {
+            // The byte count from Send is not passed back to the caller.
+            Client.Send(buffer);
+        }
+        /// <summary>
+        /// 寫資料
+        /// </summary>
+        /// <param name="buffer">write buffer</param>
+        /// <param name="size">要寫幾byte</param>
+        public void Write(byte[] buffer, int size)
+        {
+            Client.Send(buffer, size, SocketFlags.None);
+        }
+        /// <summary>
+        /// 寫資料
+        /// </summary>
+        /// <param name="buffer">write buffer</param>
+        /// <param name="offset">write start position</param>
+        /// <param name="size">要寫幾byte</param>
+        public void Write(byte[] buffer, int offset, int size)
+        {
+            Client.Send(buffer, offset, size, SocketFlags.None);
+        }
+        /// <summary>
+        /// 寫入字串內容
+        /// </summary>
+        /// <param name="str">字串內容</param>
+        public void Write(string str)
+        {
+            // Null or empty text sends nothing; otherwise it goes out as UTF-8.
+            if (!string.IsNullOrEmpty(str))
+            {
+                byte[] buffer = Encoding.UTF8.GetBytes(str);
+                Write(buffer);
+            }
+        }
+        /// <summary>
+        /// OnDataReceived 事件
+        /// </summary>
+        public event DataReceivedEventHandler OnDataReceived
+        {
+            add
+            {
+                // Only the first subscriber starts the receive thread. Later subscribers are only
+                // added to the handler.
+                lock (syncLocker)
+                {
+                    // 如果是第一次進行訂閱
+                    if (_dataReceivedEventHandler == null)
+                    {
+                        _DataReceivedThread = new Thread(Listening);
+                        // A background thread does not keep the process alive when the foreground
+                        // threads end.
+                        _DataReceivedThread.IsBackground = true; //設定為背景執行緒
+                        _DataReceivedThread.Start();
+                    }
+                }
+                _dataReceivedEventHandler += value;
+            }
+            remove
+            {
+                _dataReceivedEventHandler -= value;
+            }
+        }
+        #endregion
+
+        //宣告一個 Lock Object
+        private object syncLocker = new object();
+        #region 未實作方法:Listening()
+        private void Listening()
+        {
+        }
+        #endregion
+    }
+}
