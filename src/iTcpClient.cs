@@ -313,9 +313,29 @@ namespace SelreFen.Comm
 
         //宣告一個 Lock Object
         private object syncLocker = new object();
-        #region 未實作方法:Listening()
+        #region 數據接收線程:Listening()
+        /// <summary>
+        /// 接收資料，每收到一段就觸發 OnDataReceived，直到對端離線或 Close
+        /// </summary>
         private void Listening()
         {
+            try
+            {
+                byte[] buffer = new byte[Client.ReceiveBufferSize];
+                int count;
+                // Receive returns 0 once the peer has closed the connection.
+                while ((count = Client.Receive(buffer)) > 0)
+                {
+                    byte[] data = new byte[count];
+                    Array.Copy(buffer, data, count);
+                    DataReceivedEventHandler handler = _dataReceivedEventHandler;
+                    if (handler != null)
+                        handler(this, data);
+                }
+            }
+            // Close disposes the socket under a pending Receive; that ends the thread quietly.
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
         }
         #endregion
     }
