@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -171,6 +172,9 @@ namespace SelreFen.Comm
                 // IPEndPoint left by the parameterless constructor.
                 return true;
             }
+            // iTcpClientAsync closes the socket when the time runs out; Close drops it so the
+            // next Connect gets a new one.
+            catch (TimeoutException) { Close(); return false; }
             catch { return false; }
         }
         /// <summary>
@@ -179,6 +183,8 @@ namespace SelreFen.Comm
         public void Close()
         {
             Client.Close();
+            // A closed socket cannot connect again, so the getter makes a new one on next use.
+            _Client = null;
         }
         /// <summary>
         /// 清除 Read Buffer
@@ -203,12 +209,16 @@ namespace SelreFen.Comm
         /// 讀回應第一個值
         /// </summary>
         /// <returns>回應的值</returns>
+        /// <exception cref="EndOfStreamException">對端已離線</exception>
         public byte ReadByte()
         {
             byte[] receiveBytes = new byte[1];
             // Blocks until at least one byte arrives. If the peer closes, Receive returns 0 and
-            // the untouched element 0 is returned.
-            Client.Receive(receiveBytes);
+            // there is no byte to return.
+            if (Client.Receive(receiveBytes) == 0)
+            {
+                throw new EndOfStreamException();
+            }
             return receiveBytes[0];
         }
         /// <summary>
@@ -295,14 +305,19 @@ namespace SelreFen.Comm
                     // 如果是第一次進行訂閱
                     if (_dataReceivedEventHandler == null)
                     {
+                        // Added before the thread starts, so data already queued is raised too.
+                        _dataReceivedEventHandler += value;
                         _DataReceivedThread = new Thread(Listening);
                         // A background thread does not keep the process alive when the foreground
                         // threads end.
                         _DataReceivedThread.IsBackground = true; //設定為背景執行緒
                         _DataReceivedThread.Start();
                     }
+                    else
+                    {
+                        _dataReceivedEventHandler += value;
+                    }
                 }
-                _dataReceivedEventHandler += value;
             }
             remove
             {

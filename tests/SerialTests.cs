@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO.Ports;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 
@@ -62,7 +63,20 @@ namespace SelreFen.Comm.Tests
         public void ConnectFailsForAMissingDeviceOrARefusedSetting()
         {
             Assert.False(new iSerialCommClient(_Pty.Path + "-missing", 9600, Parity.None, 8, StopBits.One).Connect());
-            Assert.False(new iSerialCommClient(_Pty.Path, 9600, Parity.None, 8, StopBits.OnePointFive).Connect());
+            IComm refused = new iSerialCommClient(_Pty.Path, 9600, Parity.None, 8, StopBits.OnePointFive);
+            Assert.False(refused.Connect());
+            Assert.False(refused.IsOpen);
+        }
+
+        [Fact]
+        public void SetDcbFlagChangesTheCallersDcb()
+        {
+            MethodInfo setDcbFlag = typeof(iSerialPort).GetMethod("SetDcbFlag", BindingFlags.NonPublic | BindingFlags.Instance);
+            object[] args = new object[] { 4, 3, new iSerialPort.DCB() };
+            setDcbFlag.Invoke(new iSerialPort(), args);
+            args[1] = 2;
+            setDcbFlag.Invoke(new iSerialPort(), args);
+            Assert.Equal(0x20u, ((iSerialPort.DCB)args[2]).flags);
         }
         #endregion
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -12,8 +13,7 @@ using Xunit;
 namespace SelreFen.Comm.Tests
 {
     /// <summary>
-    /// TCP jobs through IComm against a loopback listener. One class, so its tests run one at a
-    /// time: iTcpClientAsync keeps its state in static fields.
+    /// TCP jobs through IComm against a loopback listener.
     /// </summary>
     public class TcpTests : IDisposable
     {
@@ -83,7 +83,7 @@ namespace SelreFen.Comm.Tests
         }
 
         [Fact]
-        public void ConnectFailsWhenTheTimeoutRunsOut()
+        public void ConnectTimesOutAloneAndConnectsAgain()
         {
             // A listener that never accepts: once its backlog is full, further connects hang.
             Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -99,8 +99,24 @@ namespace SelreFen.Comm.Tests
                     if (!filler.BeginConnect(listener.LocalEndPoint, null, null).AsyncWaitHandle.WaitOne(300))
                         break;
                 }
-                iTcpClient client = new iTcpClient((IPEndPoint)listener.LocalEndPoint, 300);
-                Assert.False(client.Connect());
+                iTcpClient client = new iTcpClient((IPEndPoint)listener.LocalEndPoint, 1000);
+                bool connected = true;
+                Thread waiting = new Thread(delegate () { connected = client.Connect(); });
+                waiting.Start();
+                // Another connect that succeeds meanwhile must not end this one's wait.
+                Thread.Sleep(200);
+                iTcpClient other = new iTcpClient(EndPoint, 3000);
+                Assert.True(other.Connect());
+                other.Close();
+                waiting.Join();
+                Assert.False(connected);
+
+                // Neither a timeout nor Close keeps the client from connecting again.
+                client.IPEndPoint = EndPoint;
+                Assert.True(client.Connect());
+                client.Close();
+                Assert.True(client.Connect());
+                client.Close();
             }
             finally
             {
@@ -120,6 +136,8 @@ namespace SelreFen.Comm.Tests
             using (Socket peer = _Listener.AcceptSocket())
             {
                 CommExchange.Run(comm, delegate (byte[] data) { peer.Send(data); }, delegate (int count) { return Receive(peer, count); });
+                peer.Shutdown(SocketShutdown.Send);
+                Assert.Throws<EndOfStreamException>(delegate () { comm.ReadByte(); });
                 byte[] buffer = new byte[1];
                 comm.Close();
                 Assert.False(comm.IsOpen);
@@ -147,7 +165,7 @@ namespace SelreFen.Comm.Tests
             List<string> chunks = new List<string>();
             using (Socket peer = _Listener.AcceptSocket())
             {
-                comm.OnDataReceived += delegate (object sender, byte[] data)
+                DataReceivedEventHandler handler = delegate (object sender, byte[] data)
                 {
                     Assert.Same(client, sender);
                     lock (chunks)
@@ -159,6 +177,12 @@ namespace SelreFen.Comm.Tests
                 {
                     int before = chunks.Count;
                     peer.Send(Encoding.UTF8.GetBytes(text));
+                    // The first text is already queued when the handler comes.
+                    if (before == 0)
+                    {
+                        CommExchange.WaitAvailable(comm, text.Length);
+                        comm.OnDataReceived += handler;
+                    }
                     DateTime end = DateTime.UtcNow.AddSeconds(5);
                     while (chunks.Count == before && DateTime.UtcNow < end)
                         Thread.Sleep(10);

@@ -744,6 +744,9 @@ namespace SelreFen.Comm.Core
                 portString += ":";
             }
 
+            // A handle still held from an earlier Open is closed first, or it would stay open
+            // and keep the port locked.
+            Close();
             //開啟 COM 裝置, 取得 handle, 失敗則傳回 -1
             hComm = CreateFile(portString, GENERIC_READ | GENERIC_WRITE, 0, 0, OPEN_EXISTING, 0, 0);
 
@@ -757,6 +760,7 @@ namespace SelreFen.Comm.Core
             //取得預設的 COM 狀態
             if (!GetCommState(hComm, ref dcb))
             {
+                Close();
                 throw new Exception("Get commstate error");
             }
 
@@ -781,6 +785,7 @@ namespace SelreFen.Comm.Core
             //設定裝置的 狀態
             if (!SetCommState(hComm, ref dcb))
             {
+                Close();
                 throw new Exception("Set commstate error");
             }
 
@@ -795,6 +800,7 @@ namespace SelreFen.Comm.Core
             timeouts.WriteTotalTimeoutConstant = 4000;//4 second
             if (!SetCommTimeouts(hComm, ref timeouts))
             {
+                Close();
                 throw new Exception("Set timeout error");
             }
             // Always true. Every failure path throws instead.
@@ -976,11 +982,11 @@ namespace SelreFen.Comm.Core
         /// <returns>實際寫入的值，若等於 0 表示寫入失敗</returns>
         public int Write(byte[] WriteBytes, int length)
         {
-            // A null array or a closed port gives 0. length is passed to WriteFile as is.
+            // A null array or a closed port gives 0. length is cut to the array's size.
             if (hComm != (-1) && WriteBytes != null)
             {
                 int n = 0;
-                WriteFile(hComm, WriteBytes, length, ref n, 0);
+                WriteFile(hComm, WriteBytes, length < WriteBytes.Length ? length : WriteBytes.Length, ref n, 0);
                 return n;
             }
             else
@@ -1005,11 +1011,11 @@ namespace SelreFen.Comm.Core
             if (hComm != (-1) && WriteBytes != null)
             {
                 int n = 0;
-                // With offset 0 the caller's array is passed straight through, and length goes to
-                // WriteFile as given. Any other offset copies the slice first, because the native
+                // With offset 0 the caller's array is passed straight through, and length is cut to
+                // the array's size. Any other offset copies the slice first, because the native
                 // call starts at index 0.
                 if (offset == 0)
-                    WriteFile(hComm, WriteBytes, length, ref n, 0);
+                    WriteFile(hComm, WriteBytes, length < WriteBytes.Length ? length : WriteBytes.Length, ref n, 0);
                 else
                 {
                     // Only the bytes left after offset can be sent. For a 10-byte array with
@@ -1078,8 +1084,8 @@ namespace SelreFen.Comm.Core
         /// </summary>
         /// <param name="whichFlag">選項的位元位置</param>
         /// <param name="setting">項目</param>
-        /// <param name="dcb">原始 dcb 設定</param>
-        internal void SetDcbFlag(int whichFlag, int setting, DCB dcb)
+        /// <param name="dcb">要修改的 dcb 設定</param>
+        internal void SetDcbFlag(int whichFlag, int setting, ref DCB dcb)
         {
             // The value is moved to its bit position first. For whichFlag 4 and setting 2 this
             // gives 2 << 4 = 0x20.

@@ -7,7 +7,7 @@ namespace SelreFen.Comm.Core
 {
     /// <summary>
     /// Connect with a time limit, built from BeginConnect plus a wait handle. The outcome passes
-    /// from the callback back to the caller through static fields.
+    /// from the callback back to the caller through the fields of an instance made for each call.
     /// </summary>
     internal class iTcpClientAsync
     {
@@ -17,15 +17,15 @@ namespace SelreFen.Comm.Core
         /// <summary>
         /// 判斷網路連線是否成功
         /// </summary>
-        static bool _IsConnected = false;
+        bool _IsConnected = false;
         /// <summary>
         /// 事件狀態
         /// </summary>
-        static ManualResetEvent _Event = new ManualResetEvent(false);
+        ManualResetEvent _Event = new ManualResetEvent(false);
         /// <summary>
         /// Socket 的錯誤（集中處理錯誤訊息
         /// </summary>
-        private static Exception _SocketException;
+        private Exception _SocketException;
 
         #endregion
 
@@ -38,17 +38,18 @@ namespace SelreFen.Comm.Core
         /// <returns>Socket</returns>
         public static Socket Connect(Socket client, IPEndPoint ipEndPoint, int timeoutMilliseconds)
         {
-            // Reset must come before BeginConnect. A signal left over from an earlier call would
-            // otherwise make WaitOne return at once with that call's result.
-            _Event.Reset();
-            _SocketException = null;
+            // Each call has its own state, so neither another call nor the late callback of one
+            // that timed out can wake this wait or give it their result.
+            iTcpClientAsync state = new iTcpClientAsync();
+            state._Event.Reset();
+            state._SocketException = null;
             string ipString = Convert.ToString(ipEndPoint.Address);
             int ipPort = ipEndPoint.Port;
-            client.BeginConnect(ipEndPoint, new AsyncCallback(CallBackMethod), client);
+            client.BeginConnect(ipEndPoint, new AsyncCallback(state.CallBackMethod), client);
             // 等待非同步執行的交易完成，但不超過逾時時間 [timeoutMilliseconds]
-            if (_Event.WaitOne(timeoutMilliseconds, false))
+            if (state._Event.WaitOne(timeoutMilliseconds, false))
             {
-                if (_IsConnected)
+                if (state._IsConnected)
                 {
                     return client;
                 }
@@ -56,13 +57,13 @@ namespace SelreFen.Comm.Core
                 {
                     // Reached only when EndConnect threw. Rethrowing the stored exception replaces
                     // its stack trace.
-                    throw _SocketException;
+                    throw state._SocketException;
                 }
             }
             else
             {
                 // Closing the socket on timeout ends the pending connect. The callback can still
-                // run afterwards and set the event.
+                // run afterwards and set this call's event.
                 client.Close();
                 throw new TimeoutException("Timeout Exception");
             }
@@ -71,7 +72,7 @@ namespace SelreFen.Comm.Core
         ///  非同步 Socket Client 交易後的動作
         /// </summary>
         /// <param name="asyncresult">非同步執行緒</param>
-        private static void CallBackMethod(IAsyncResult asyncresult)
+        private void CallBackMethod(IAsyncResult asyncresult)
         {
             try
             {
