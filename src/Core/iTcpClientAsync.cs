@@ -41,8 +41,6 @@ namespace SelreFen.Comm.Core
             // Each call has its own state, so neither another call nor the late callback of one
             // that timed out can wake this wait or give it their result.
             iTcpClientAsync state = new iTcpClientAsync();
-            state._Event.Reset();
-            state._SocketException = null;
             string ipString = Convert.ToString(ipEndPoint.Address);
             int ipPort = ipEndPoint.Port;
             client.BeginConnect(ipEndPoint, new AsyncCallback(state.CallBackMethod), client);
