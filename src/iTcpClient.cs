@@ -336,10 +336,13 @@ namespace SelreFen.Comm
         {
             try
             {
-                byte[] buffer = new byte[Client.ReceiveBufferSize];
+                // Held once: Close drops Client, and the getter would then hand this thread a new
+                // socket instead of ending it with the one it was started for.
+                Socket socket = Client;
+                byte[] buffer = new byte[socket.ReceiveBufferSize];
                 int count;
                 // Receive returns 0 once the peer has closed the connection.
-                while ((count = Client.Receive(buffer)) > 0)
+                while ((count = socket.Receive(buffer)) > 0)
                 {
                     byte[] data = new byte[count];
                     Array.Copy(buffer, data, count);
