@@ -636,7 +636,7 @@ namespace SelreFen.Comm.Core
         /// <summary>
         /// 裝置的Handle
         /// </summary>
-        int hComm = (-1);
+        int hComm = INVALID_HANDLE_VALUE;
 
         /// <summary>
         /// 判斷連線已開啟
@@ -644,7 +644,7 @@ namespace SelreFen.Comm.Core
         public bool IsOpen
         {
             // Depends only on the handle, not on the public isOpen field.
-            get { if (hComm != (-1)) return true; else return false; }
+            get { if (hComm != INVALID_HANDLE_VALUE) return true; else return false; }
         }
         int readTimeout = InfiniteTimeout;
         /// <summary>
@@ -660,7 +660,7 @@ namespace SelreFen.Comm.Core
                 // assignment is dropped and the getter keeps its previous value. The cached value
                 // changes only after the device accepts it.
                 COMMTIMEOUTS timeouts = new COMMTIMEOUTS();
-                if (hComm != (-1) && GetCommTimeouts(hComm, ref timeouts))
+                if (hComm != INVALID_HANDLE_VALUE && GetCommTimeouts(hComm, ref timeouts))
                 {
                     timeouts.ReadTotalTimeoutConstant = value;
                     if (SetCommTimeouts(hComm, ref timeouts))
@@ -681,7 +681,7 @@ namespace SelreFen.Comm.Core
             {
                 // Same rule as ReadTimeout, for the write constant only.
                 COMMTIMEOUTS timeouts = new COMMTIMEOUTS();
-                if (hComm != (-1) && GetCommTimeouts(hComm, ref timeouts))
+                if (hComm != INVALID_HANDLE_VALUE && GetCommTimeouts(hComm, ref timeouts))
                 {
                     timeouts.WriteTotalTimeoutConstant = value;
                     if (SetCommTimeouts(hComm, ref timeouts))
@@ -812,7 +812,7 @@ namespace SelreFen.Comm.Core
         public void Close()
         {
             // Calling Close on a closed port does nothing.
-            if (hComm != (-1))
+            if (hComm != INVALID_HANDLE_VALUE)
             {
                 CloseHandle(hComm);
                 hComm = INVALID_HANDLE_VALUE;
@@ -837,7 +837,7 @@ namespace SelreFen.Comm.Core
                 // If it reports any error, the method purges the output side and returns 0, so
                 // queued input is not reported. If the call itself fails, stat stays zeroed and 0
                 // is returned.
-                if (hComm != (-1))
+                if (hComm != INVALID_HANDLE_VALUE)
                 {
                     stat = new COMSTAT();
                     Errors = 0;
@@ -888,7 +888,7 @@ namespace SelreFen.Comm.Core
             {
                 throw new ArgumentOutOfRangeException();
             }
-            if (hComm != (-1))
+            if (hComm != INVALID_HANDLE_VALUE)
             {
                 int numBytesRead = 0;
                 COMSTAT stat = new COMSTAT();
@@ -983,7 +983,7 @@ namespace SelreFen.Comm.Core
         public int Write(byte[] WriteBytes, int length)
         {
             // A null array or a closed port gives 0. length is cut to the array's size.
-            if (hComm != (-1) && WriteBytes != null)
+            if (hComm != INVALID_HANDLE_VALUE && WriteBytes != null)
             {
                 int n = 0;
                 WriteFile(hComm, WriteBytes, length < WriteBytes.Length ? length : WriteBytes.Length, ref n, 0);
@@ -1008,7 +1008,7 @@ namespace SelreFen.Comm.Core
             if (WriteBytes == null || offset < 0 || offset >= WriteBytes.Length || length <= 0)
                 return 0;
 
-            if (hComm != (-1) && WriteBytes != null)
+            if (hComm != INVALID_HANDLE_VALUE && WriteBytes != null)
             {
                 int n = 0;
                 // With offset 0 the caller's array is passed straight through, and length is cut to
@@ -1058,7 +1058,7 @@ namespace SelreFen.Comm.Core
         /// </summary>
         public void DiscardInBuffer()
         {
-            if (hComm != (-1))
+            if (hComm != INVALID_HANDLE_VALUE)
             {
                 // Discards the input queue and ends pending reads. Does nothing when the port is
                 // closed.
@@ -1070,7 +1070,7 @@ namespace SelreFen.Comm.Core
         /// </summary>
         public void DiscardOutBuffer()
         {
-            if (hComm != (-1))
+            if (hComm != INVALID_HANDLE_VALUE)
             {
                 // Discards the output queue and ends pending writes. Does nothing when the port is
                 // closed.
