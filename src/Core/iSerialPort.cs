@@ -905,13 +905,12 @@ namespace SelreFen.Comm.Core
                 // Never asks for more than is already queued. With 10 bytes queued, NumBytes 4
                 // reads 4 and NumBytes 20 reads 10. With nothing queued, readNum is 0 and the
                 // method returns 0 without waiting.
-                int readNum = (stat.cbInQue > NumBytes) ? (int)NumBytes : (int)stat.cbInQue;
+                int readNum = (stat.cbInQue > NumBytes) ? NumBytes : (int)stat.cbInQue;
                 byte[] buf = new byte[readNum];
                 ReadFile(hComm, buf, readNum, ref numBytesRead, 0);
                 // Copies numBytesRead, not readNum. The caller's buffer receives only what the
                 // device actually returned.
                 Array.Copy(buf, 0, buffer, offset, numBytesRead);
-                buf = null;
                 return numBytesRead;
             }
             else return 0;
@@ -960,13 +959,10 @@ namespace SelreFen.Comm.Core
             // Returns 0 both when nothing was queued and when the byte received was 0.
             if (Read(buffer, 1) != 0)
             {
-                byte result = buffer[0];
-                buffer = null;
-                return result;
+                return buffer[0];
             }
             else
             {
-                buffer = null;
                 return 0;
             }
         }

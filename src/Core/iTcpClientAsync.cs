@@ -41,8 +41,6 @@ namespace SelreFen.Comm.Core
             // Each call has its own state, so neither another call nor the late callback of one
             // that timed out can wake this wait or give it their result.
             iTcpClientAsync state = new iTcpClientAsync();
-            string ipString = Convert.ToString(ipEndPoint.Address);
-            int ipPort = ipEndPoint.Port;
             client.BeginConnect(ipEndPoint, new AsyncCallback(state.CallBackMethod), client);
             // 等待非同步執行的交易完成，但不超過逾時時間 [timeoutMilliseconds]
             if (state._Event.WaitOne(timeoutMilliseconds, false))
