@@ -11,7 +11,7 @@ namespace SelreFen.Comm.Core
     /// </summary>
     internal class iTcpClientAsync
     {
-        #region 社有欄位
+        #region 私有欄位
 
 
         /// <summary>
